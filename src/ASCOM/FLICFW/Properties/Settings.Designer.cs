@@ -1,0 +1,17 @@
+namespace ASCOM.FLICFW.Properties {
+    
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "12.0.0.0")]
+    [DeviceId("ASCOM.FLICFW.FilterWheel", DeviceName="FLICFW FilterWheel")]
+    [global::System.Configuration.SettingsProviderAttribute(typeof(global::ASCOM.SettingsProvider))]
+    internal sealed class Settings : global::System.Configuration.ApplicationSettingsBase {
+        
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+    }
+}
