@@ -2,7 +2,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Threading.Tasks;
 using FLI;
 using Xunit;
 
@@ -36,10 +35,11 @@ namespace ASCOM.FLICFW.Tests
             Assert.Throws<Exception>(() => cfw.Position = 7);
 
             int target = cfw.Position == 6 ? 0 : 6;
-            Task move = Task.Run(() => cfw.Position = target);
+            Thread move = new Thread(() => cfw.Position = target);
+            move.Start();
             Thread.Sleep(50);
             Assert.True(cfw.GetStepsRemaining() > 0);
-            move.Wait();
+            move.Join();
             Assert.Equal(0, cfw.GetStepsRemaining());
             Assert.Equal(target, cfw.Position);
 
