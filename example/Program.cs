@@ -58,7 +58,6 @@ static class Program
                 Console.WriteLine(ex.GetType().Name + ": " + ex.Message);
             }
         }
-        wheel.Connected = false;
         wheel.Dispose();
         return 0;
     }
