@@ -29,7 +29,14 @@ static class Program
             return 0;
         }
 
-        wheel.Connected = true;
+        try
+        {
+            wheel.Connected = true;
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex.GetType().Name + ": " + ex.Message);
+        }
         if (!wheel.Connected)
         {
             Console.WriteLine("Not connected");

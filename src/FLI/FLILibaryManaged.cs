@@ -153,7 +153,7 @@ namespace FLI
         [DllImport(FLIDLL)]
         public static extern int FLIGetCameraMode(
       /* flidev_t      */  int DeviceHandle,
-         /* long*         */  int  mode_index);
+         /* long*         */  ref int  mode_index);
 
 
 
@@ -283,8 +283,9 @@ namespace FLI
         [DllImport(FLIDLL)]
         public static extern int FLIGrabFrame(
          /* flidev_t      */ int DeviceHandle,
-  /* void*         */ int buffsize,
-   /* void*         */ IntPtr bytesgrabbed);
+  /* void*         */ IntPtr buff,
+  /* size_t        */ int buffsize,
+   /* size_t*       */ IntPtr bytesgrabbed);
 
         [DllImport(FLIDLL)]
         public static extern int FLISetTDI(
@@ -526,8 +527,8 @@ namespace FLI
                 try
                 {
                     // Searches all subfolders, and the first match is used. A missing or
-                    // unreadable folder throws, the empty catch swallows it, and the next path is
-                    // tried.
+                    // unreadable folder, or a library that does not load, throws; the catch clears
+                    // libdir and the next path is tried.
                     String[] tmp = Directory.GetFiles(p, FLIDLL, SearchOption.AllDirectories);
                     if (tmp.Length > 0)
                     {
@@ -556,6 +557,7 @@ namespace FLI
                 }
                 catch
                 {
+                    libdir = null;
                 }
             }
 
@@ -592,12 +594,18 @@ namespace FLI
             {
                 byte[] tmp = new byte[BUFF_SIZE];
                 GCHandle gc = GCHandle.Alloc(tmp, GCHandleType.Pinned);
-                if (0 == FLIGetLibVersion(tmp, BUFF_SIZE))
+                try
                 {
-                    returnval = ConvertString(tmp);
-                    dll_loaded = true;
+                    if (0 == FLIGetLibVersion(tmp, BUFF_SIZE))
+                    {
+                        returnval = ConvertString(tmp);
+                        dll_loaded = true;
+                    }
                 }
-                gc.Free();
+                finally
+                {
+                    gc.Free();
+                }
             }
             catch(Exception ex )
             {
@@ -615,6 +623,8 @@ namespace FLI
         {
             // The index is recorded even when the open fails or the index is out of range.
             DeviceIndex_ = DeviceIndex;
+            // A device that is still open is closed first, so its handle is not lost.
+            Close();
             IsOpen_ = false;
             // Returns without opening if the library never loaded or enumeration did not run.
             if (!dll_loaded | DeviceTable_ == null)
@@ -973,13 +983,13 @@ namespace FLI
        private String Name_;
 
        /// <summary>
-       /// Both values are masked before they are stored. The device type keeps only the low four
-       /// bits, and the domain keeps only bits 4 to 15.
+       /// Both values are masked before they are stored. The domain keeps only the low four bits,
+       /// and the device type keeps only bits 4 to 15.
        /// </summary>
        public DeviceListRecord(FLIDeviceDomain Domain, FLIDeviceTypes DeviceType, String Filename, String Name)
         {
-            DeviceType_ = DeviceType & (FLIDeviceTypes)0xF;
-            Domain_ = Domain & (FLIDeviceDomain)0xFFF0; // have some domain bits stuff in teir also
+            DeviceType_ = DeviceType & (FLIDeviceTypes)0xFFF0;
+            Domain_ = Domain & (FLIDeviceDomain)0xF; // have some domain bits stuff in teir also
             Filename_ = Filename;
             Name_ = Name;
         }

@@ -151,6 +151,9 @@ namespace ASCOM.FLICFW.Tests
         [Fact]
         public void IdentityComesFromTheWheelAndTheSDK()
         {
+            // the wheel's parts are left out while disconnected
+            Assert.Equal("FLI Color Filter Wheel ", wheel.Description);
+            Assert.StartsWith("FLI CFW Driver", wheel.DriverInfo);
             WhileConnected(() =>
             {
                 Assert.Equal("FLI Color Filter Wheel Stand-in CFW 5-slot", wheel.Description);

@@ -191,14 +191,12 @@ namespace ASCOM.FLICFW
                             try
                             {
                                 device.Position = nextposition;
-                                // rotating is cleared only on success. If the move throws,
-                                // rotating stays true, so Position keeps reading -1 and later
-                                // moves are ignored until the worker is restarted.
                                 rotating = false;
                             }
                             catch (Exception ex)
                             {
                                 err = "setposition failed: " + ex.Message;
+                                rotating = false;
                             }
                             break;
 
@@ -305,6 +303,7 @@ namespace ASCOM.FLICFW
                     MainECB = new AutoResetEvent(false);
 
                     taskinitialized = false;
+                    err = null;
                     CFWProcess = new BackgroundWorker();
                     CFWProcess.DoWork += CFWProcess_DoWork;
                     CFWProcess.RunWorkerAsync();
@@ -320,7 +319,7 @@ namespace ASCOM.FLICFW
                     // never started in that case, so the stopworker signal only matters if the
                     // worker is still running.
                     if (!IsConnected)
-                    {  //assume err messages given in processing thread
+                    {  //boxes are given in processing thread, an exception there is thrown below
                         request = ProcessCommands.stopworker;
                         MainECB.Set();
                         // This is a fixed wait rather than a join. The handler is detached and the
@@ -330,6 +329,10 @@ namespace ASCOM.FLICFW
                         CFWProcess.Dispose();
                         CFWProcess = null;
                         MainECB.Close();
+                        if (!string.IsNullOrEmpty(err))
+                        {
+                            throw new NotConnectedException(driverID + " connect failed: " + err);
+                        }
                     }
                     else
                     {
@@ -343,10 +346,15 @@ namespace ASCOM.FLICFW
                     if (CFWProcess != null)
                     {
                         // On disconnect the worker closes the device and sets it to null, which
-                        // makes IsConnected false.
+                        // makes IsConnected false. The worker sets taskinitialized again as it ends.
+                        taskinitialized = false;
                         request = ProcessCommands.stopworker;
                         MainECB.Set();
-                        Thread.Sleep(100);   //allow thread to finish
+                        while (!taskinitialized)   //allow thread to finish
+                        {
+                            Thread.Sleep(1);
+                            Application.DoEvents();
+                        }
                         CFWProcess.DoWork -= CFWProcess_DoWork;
                         CFWProcess.Dispose();
                         CFWProcess = null;
@@ -361,9 +369,8 @@ namespace ASCOM.FLICFW
         {
             get
             {
-                // This reads device directly with no connection check, so it fails while
-                // disconnected because device is null.
-                return "FLI Color Filter Wheel " + device.DeviceModel;
+                // While disconnected device is null and the model is left out.
+                return "FLI Color Filter Wheel " + device?.DeviceModel;
             }
         }
 
@@ -371,7 +378,7 @@ namespace ASCOM.FLICFW
         {
             get
             {
-                return "FLI CFW Driver by ixsalor\r\nSDK " + device.SoftwareVersion;
+                return "FLI CFW Driver by ixsalor\r\nSDK " + device?.SoftwareVersion;
             }
         }
 
