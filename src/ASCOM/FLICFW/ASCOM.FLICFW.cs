@@ -191,13 +191,12 @@ namespace ASCOM.FLICFW
                             try
                             {
                                 device.Position = nextposition;
-                                rotating = false;
                             }
                             catch (Exception ex)
                             {
                                 err = "setposition failed: " + ex.Message;
-                                rotating = false;
                             }
+                            rotating = false;
                             break;
 
                         case FilterWheel.ProcessCommands.stopworker:
