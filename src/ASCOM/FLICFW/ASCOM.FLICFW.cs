@@ -229,9 +229,8 @@ namespace ASCOM.FLICFW
                     device.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string msg = ex.Message;
             }
             device = null;
             // This is set again at exit so a caller that is still polling is released even if an
