@@ -468,11 +468,11 @@ namespace FLI
 
             do
             {
-                b = System.Runtime.InteropServices.Marshal.ReadByte(ptr, offset++);
+                b = Marshal.ReadByte(ptr, offset++);
             }
             while (b != 0);
             byte[] buf = new byte[offset];
-            System.Runtime.InteropServices.Marshal.Copy(ptr, buf, 0, offset);
+            Marshal.Copy(ptr, buf, 0, offset);
             return ConvertString(buf);
         }
         /// <summary>
@@ -688,9 +688,8 @@ namespace FLI
             int ret = 0;
             domain = FLIDeviceDomain.None;
             ret = FLICreateList(flags);
-            // 0x100 is used here only as a size, giving a 256-byte filename buffer. The name
-            // buffer is 64 bytes.
-            byte[] filename = new byte[FLIDEVICE_CAMERA];
+            // The filename buffer is 256 bytes and the name buffer 64 bytes.
+            byte[] filename = new byte[256];
             byte[] name = new byte[64];
             GCHandle gch1 = GCHandle.Alloc(domain, GCHandleType.Normal);
             // Both buffers are pinned for the whole loop because the library writes into them on
@@ -705,14 +704,9 @@ namespace FLI
             // listed.
             while (ret == 0 &&  (int)domain == flags)
             {
-                String fn = null ;
-                String n  = null  ;
- 
-                fn = ConvertString(filename);
-                n = ConvertString(name);
                 alist.Add(domain);
-                FilenameList.Add(fn);
-                Namelist.Add(n);
+                FilenameList.Add(ConvertString(filename));
+                Namelist.Add(ConvertString(name));
                 
                 ret = FLIListNext(ref domain, filename, filename.Length, name, name.Length);
             }
