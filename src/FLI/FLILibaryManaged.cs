@@ -688,7 +688,6 @@ namespace FLI
             int ret = 0;
             domain = FLIDeviceDomain.None;
             ret = FLICreateList(flags);
-            // The filename buffer is 256 bytes and the name buffer 64 bytes.
             byte[] filename = new byte[256];
             byte[] name = new byte[64];
             GCHandle gch1 = GCHandle.Alloc(domain, GCHandleType.Normal);
